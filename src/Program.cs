@@ -101,6 +101,8 @@ namespace ContactHarborLauncher
             agentProcess.StartInfo.EnvironmentVariables["PYTHONDONTWRITEBYTECODE"] = "1";
             agentProcess.EnableRaisingEvents = true;
             agentProcess.Exited += AgentProcessExited;
+            // Raises Exited on the UI thread, which owns the tray icon and the message loop.
+            agentProcess.SynchronizingObject = menu;
 
             try
             {
