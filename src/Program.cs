@@ -69,7 +69,7 @@ namespace ContactHarborLauncher
             string application = Path.Combine(root, "app", "app.py");
             if (!File.Exists(runtimePython) || !File.Exists(application))
             {
-                MessageBox.Show("The application files are incomplete. Keep Contact Harbor.exe, the app folder and the runtime folder together.", "Contact Harbor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("The application files are incomplete. Keep Contact Harbor.exe, the app folder and the runtime folder together.", Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // Fields are still null here; ExitThreadCore checks each before use.
                 ExitThread();
                 return;
@@ -107,7 +107,7 @@ namespace ContactHarborLauncher
             try
             {
                 agentProcess.Start();
-                trayIcon.ShowBalloonTip(2500, "Contact Harbor", "Contact Harbor is running locally. Double-click the tray icon to reopen it.", ToolTipIcon.Info);
+                trayIcon.ShowBalloonTip(2500, Program.ProductName, "Contact Harbor is running locally. Double-click the tray icon to reopen it.", ToolTipIcon.Info);
                 // Polled on a pool thread, so the tray icon is usable while the service starts.
                 ThreadPool.QueueUserWorkItem(delegate { OpenDashboardWhenReady(); });
                 reminderTimer = new System.Windows.Forms.Timer();
@@ -119,7 +119,7 @@ namespace ContactHarborLauncher
             {
                 // Hide the icon before the dialog so none is left in the tray after exit.
                 trayIcon.Visible = false;
-                MessageBox.Show("Contact Harbor could not start.\n\n" + ex.Message, "Contact Harbor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Contact Harbor could not start.\n\n" + ex.Message, Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ExitThread();
             }
         }
@@ -173,7 +173,7 @@ namespace ContactHarborLauncher
             // unrequested stop is reported.
             if (requestedExit) return;
             if (trayIcon != null) trayIcon.Visible = false;
-            MessageBox.Show("The Contact Harbor stopped unexpectedly. Start it again, or review the application files if this continues.", "Contact Harbor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show("The Contact Harbor stopped unexpectedly. Start it again, or review the application files if this continues.", Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             ExitThread();
         }
 
